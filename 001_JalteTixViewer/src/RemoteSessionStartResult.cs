@@ -1,0 +1,17 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using JalteTix.Agent.Core.Auth;
+using JalteTix.Agent.Core.Backend;
+using DomainRemoteSessionApiClient = JalteTix.Agent.Core.Session.RemoteSessionApiClient;
+
+namespace JalteTix.Viewer;
+
+/// <summary>
+/// Outcome of starting a remote session; record struct supplies value equality and field-printing
+/// ToString.
+/// </summary>
+internal readonly record struct RemoteSessionStartResult(
+    long SessionRowId,
+    bool TargetHasCustomer);
