@@ -532,9 +532,9 @@ public sealed class MainForm : Form
         };
         // The images are added in the order online, then offline. Tree leaves rely on index 0 for
         // online and 1 for offline.
-        using (var onBmp = ViewerTheme.CreateMachineTreeStatusIcon(12, true))
+        using (var onBmp = ViewerIcons.CreateMachineListStatusIcon(12, true))
             machinesStatusImages.Images.Add((Image)new Bitmap(onBmp));
-        using (var offBmp = ViewerTheme.CreateMachineTreeStatusIcon(12, false))
+        using (var offBmp = ViewerIcons.CreateMachineListStatusIcon(12, false))
             machinesStatusImages.Images.Add((Image)new Bitmap(offBmp));
         _treeMachines.Dock = DockStyle.Fill;
         _treeMachines.BorderStyle = BorderStyle.FixedSingle;
@@ -1219,8 +1219,8 @@ public sealed class MainForm : Form
         ApplyIdleReadyStatus();
         RefreshOpenSessionStatus();
         using var dlg = new ViewerConnectDialog(
-            requestPermissionOnly: true,
-            verifyRemoteSecretAsync: async t => await ViewerHubClient.VerifyRemoteAccessSecretAsync(
+            showAccessPasswordField: true,
+            verifyBeforeConnectWithPassword: async t => await ViewerHubClient.VerifyRemoteAccessSecretAsync(
                     hub,
                     partnerSid,
                     t,
@@ -1853,8 +1853,8 @@ public sealed class MainForm : Form
         }
 
         using var dlg = new ViewerConnectDialog(
-            requestPermissionOnly: true,
-            verifyRemoteSecretAsync: async t => await ViewerHubClient.VerifyRemoteAccessSecretAsync(
+            showAccessPasswordField: true,
+            verifyBeforeConnectWithPassword: async t => await ViewerHubClient.VerifyRemoteAccessSecretAsync(
                     hub,
                     partnerSid,
                     t,
@@ -2405,7 +2405,7 @@ public sealed class MainForm : Form
             return;
         if (!TryResolveHubForEmbeddedShare(out var hub, true))
             return;
-        var apiBase = RemoteApiBase.FromHubUrl(hub);
+        var apiBase = ViewerHubClient.HubUrlToApiBase(hub);
         if (apiBase.Length == 0)
             return;
         // The "Agent" key identifies this machine as a share target. Outgoing connects use the
@@ -2540,7 +2540,7 @@ public sealed class MainForm : Form
         var jwt = _apiClient.JwtToken;
         if (string.IsNullOrWhiteSpace(jwt))
             return;
-        var apiBase = RemoteApiBase.FromHubUrl(resolvedHub);
+        var apiBase = ViewerHubClient.HubUrlToApiBase(resolvedHub);
         if (apiBase.Length == 0)
             return;
         try

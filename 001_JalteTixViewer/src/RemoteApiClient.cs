@@ -347,7 +347,7 @@ internal sealed class RemoteApiClient : IDisposable
     public async Task<(bool Ok, string? Error)> TryCreateCustomerAsync(
         string name,
         string? code,
-        int? groupId,
+        int? groupId = null,
         CancellationToken ct = default)
     {
         // companyId is sent only when the token payload carries one.

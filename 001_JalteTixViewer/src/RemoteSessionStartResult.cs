@@ -2,9 +2,6 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using JalteTix.Agent.Core.Auth;
-using JalteTix.Agent.Core.Backend;
-using DomainRemoteSessionApiClient = JalteTix.Agent.Core.Session.RemoteSessionApiClient;
 
 namespace JalteTix.Viewer;
 

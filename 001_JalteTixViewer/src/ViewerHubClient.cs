@@ -430,7 +430,7 @@ public sealed class ViewerHubClient : IAsyncDisposable
     public Task<bool> SendFileToAgentAsync(
         string filePath,
         IProgress<string>? progress,
-        CancellationToken ct)
+        CancellationToken ct = default)
         => SendFileToAgentAsync(filePath, uploadMode: 0, progress, ct);
 
     public async Task<bool> SendFileToAgentAsync(
@@ -508,7 +508,7 @@ public sealed class ViewerHubClient : IAsyncDisposable
     public async Task<bool> SendClipboardFilesToAgentAsync(
         IReadOnlyList<string> filePaths,
         IProgress<string>? progress,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         if (filePaths.Count == 0) return true;
         if (!await BeginClipboardFileBatchAsync(ct).ConfigureAwait(false))

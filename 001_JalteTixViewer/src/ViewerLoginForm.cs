@@ -136,7 +136,7 @@ internal sealed class ViewerLoginForm : Form
         table.Controls.Add(MkFieldLabel("API kökü (web siteniz, hub ile aynı olabilir)"), 0, row++);
         // A previously saved address wins. Otherwise the API base is derived from the default hub
         // URL.
-        _txtApiBase.Text = ViewerConnectionSettings.SavedApiBaseUrl ?? RemoteApiBase.FromHubUrl(ViewerConnectionSettings.DefaultHubUrl);
+        _txtApiBase.Text = ViewerConnectionSettings.SavedApiBaseUrl ?? ViewerHubClient.HubUrlToApiBase(ViewerConnectionSettings.DefaultHubUrl);
         _txtApiBase.Dock = DockStyle.Fill;
         _txtApiBase.Margin = Padding.Empty;
         ViewerTheme.StyleTextBox(_txtApiBase);

@@ -72,7 +72,7 @@ internal sealed class ViewerMachineListForm : Form
             Cursor = Cursors.Hand
         };
         ViewerTheme.StyleCompactSecondaryButton(btnRefresh);
-        ViewerIcons.SetButtonMdi2(btnRefresh, "E72C", hasLabel: false);
+        ViewerIcons.SetButtonMdi2(btnRefresh, "E72C", whiteOnBrand: false);
         btnRefresh.Click += async (_, _) => await _owner.RefreshMachineDirectoryFromListAsync().ConfigureAwait(true);
 
         var btnHide = new Button
@@ -83,7 +83,7 @@ internal sealed class ViewerMachineListForm : Form
             Cursor = Cursors.Hand
         };
         ViewerTheme.StyleCompactSecondaryButton(btnHide);
-        ViewerIcons.SetButtonMdi2(btnHide, "E72B", hasLabel: false);
+        ViewerIcons.SetButtonMdi2(btnHide, "E72B", whiteOnBrand: false);
         btnHide.Click += (_, _) => HideAndNotifyOwner();
 
         var btnAddGroup = new Button
@@ -94,7 +94,7 @@ internal sealed class ViewerMachineListForm : Form
             Cursor = Cursors.Hand
         };
         ViewerTheme.StyleCompactSecondaryButton(btnAddGroup);
-        ViewerIcons.SetButtonMdi2(btnAddGroup, "E109", hasLabel: false);
+        ViewerIcons.SetButtonMdi2(btnAddGroup, "E109", whiteOnBrand: false);
         btnAddGroup.Click += async (_, _) => await _owner.ShowAddCustomerDialogAndRefreshAsync().ConfigureAwait(true);
 
         var btnAssignGroup = new Button
@@ -105,7 +105,7 @@ internal sealed class ViewerMachineListForm : Form
             Cursor = Cursors.Hand
         };
         ViewerTheme.StyleCompactSecondaryButton(btnAssignGroup);
-        ViewerIcons.SetButtonMdi2(btnAssignGroup, "E7C1", hasLabel: false);
+        ViewerIcons.SetButtonMdi2(btnAssignGroup, "E7C1", whiteOnBrand: false);
         btnAssignGroup.Click += async (_, _) =>
             await _owner.ShowAssignMachineDialogForTreeNodeAsync(_treeMachines.SelectedNode).ConfigureAwait(true);
 
@@ -121,9 +121,9 @@ internal sealed class ViewerMachineListForm : Form
         };
         // The icon is copied into a new Bitmap because the `using` block disposes the source
         // image.
-        using (var imgOn = ViewerTheme.CreateMachineTreeStatusIcon(12, true))
+        using (var imgOn = ViewerIcons.CreateMachineListStatusIcon(12, true))
             stateImages.Images.Add(new Bitmap(imgOn));
-        using (var imgOff = ViewerTheme.CreateMachineTreeStatusIcon(12, false))
+        using (var imgOff = ViewerIcons.CreateMachineListStatusIcon(12, false))
             stateImages.Images.Add(new Bitmap(imgOff));
 
         _treeMachines.Dock = DockStyle.Fill;
