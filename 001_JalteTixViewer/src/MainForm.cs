@@ -502,7 +502,18 @@ public sealed class MainForm : Form
         _btnMachineListCollapse.Cursor = Cursors.Hand;
         ViewerTheme.StyleCompactSecondaryButton(_btnMachineListCollapse);
         ViewerIcons.SetButtonMdi2(_btnMachineListCollapse, "E0E1", false);
-        _btnMachineListCollapse.Click += (_, _) => CollapseMachineListPanel();
+        _btnMachineListCollapse.Click += (_, _) =>
+        {
+            CollapseMachineListPanel();
+            // Signed in, the list goes on in its own window flush against this one.
+            if (_apiClient is null)
+                return;
+            var list = _floatingMachineList is { IsDisposed: false } f ? f : new ViewerMachineListForm(this);
+            list.Show();
+            list.AlignNextToOwner();
+        };
+        Move += (_, _) => _floatingMachineList?.AlignNextToOwnerIfVisible();
+        Resize += (_, _) => _floatingMachineList?.AlignNextToOwnerIfVisible();
         _btnAddCustomer.Text = "Grup ekle";
         _btnAddCustomer.AutoSize = true;
         _btnAddCustomer.Margin = new Padding(0, 0, 6, 3);

@@ -12,7 +12,6 @@ namespace JalteTix.AgentCore;
 public sealed class AgentHost
 {
     private const int DownloadChunkBytes = 256 * 1024;
-    private const long MaxDownloadBytes = 200L * 1024 * 1024;
     private const int BufferBytes = 12 * 1024 * 1024;
 
     private readonly Action<string> _log;
@@ -33,7 +32,6 @@ public sealed class AgentHost
     private volatile int _viewerCount;
     private volatile bool _sendSizeNext;
     private bool _batchOpen;
-    private bool _inputBlocked;
     private string? _lastClipText;
     private string _lastClipFilesKey = "";
 
@@ -268,8 +266,6 @@ public sealed class AgentHost
         conn.On<string, int>("ViewerLeft", (label, count) => Safe("ViewerLeft", () =>
         {
             _viewerCount = Math.Max(0, count);
-            if (_viewerCount == 0)
-                ReleaseInputBlock();
             ViewerDisconnectedToast?.Invoke(label ?? "", count);
         }));
         conn.On<int, int>("MouseMove", (x, y) => Safe("MouseMove", () =>
@@ -504,12 +500,6 @@ public sealed class AgentHost
             return;
         }
 
-        if (info.Length > MaxDownloadBytes)
-        {
-            Log("Pano dosyası çok büyük, gönderilmedi: " + path);
-            return;
-        }
-
         var transferId = Guid.NewGuid().ToString("N");
         await conn.InvokeAsync("HostDownloadBegin", transferId, info.Name, info.Length, ct).ConfigureAwait(false);
         using var fs = new FileStream(info.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
@@ -533,7 +523,6 @@ public sealed class AgentHost
         try
         {
             _backend.SetPhysicalInputBlocked(blocked);
-            _inputBlocked = blocked;
         }
         catch (Exception ex)
         {
@@ -543,14 +532,6 @@ public sealed class AgentHost
                 : "Uzak bilgisayarda yerel klavye ve fare kilidi kaldırılamadı.";
             Fire(conn, "HostPhysicalInputBlockNotApplied", msg);
         }
-    }
-
-    private void ReleaseInputBlock()
-    {
-        if (!_inputBlocked)
-            return;
-        _inputBlocked = false;
-        Safe("SetPhysicalInputBlocked(false)", () => _backend.SetPhysicalInputBlocked(false));
     }
 
     private void ApplyCaptureRegion(CaptureRegion? region)
@@ -686,7 +667,7 @@ public sealed class AgentHost
         }
     }
 
-    /// <summary>Oturuma bağlı geçici durumu temizler (yarım yüklemeler silinir, giriş kilidi açılır).</summary>
+    /// <summary>Oturuma bağlı geçici durumu temizler (yarım yüklemeler silinir).</summary>
     private void ResetSessionState()
     {
         KeyValuePair<string, Upload>[] open;
@@ -700,7 +681,6 @@ public sealed class AgentHost
         foreach (var kv in open)
             DropUpload(kv.Key, kv.Value);
         _viewerCount = 0;
-        ReleaseInputBlock();
     }
 
     private static string SafeFileName(string? name)
