@@ -188,8 +188,11 @@ app.MapGet("api/my/tree", (HttpContext ctx) =>
                 name = g.Name,
                 customers = customers.Where(c => c.GroupId == g.Id).Select(CustomerJson).ToList(),
             }).ToList(),
+            // Machines without a customer travel as a nameless customer, which the viewer lists under "—".
             ungroupedCustomers = customers.Where(c => c.GroupId is null || groups.All(g => g.Id != c.GroupId))
-                .Select(CustomerJson).ToList(),
+                .Select(CustomerJson)
+                .Append(new { name = "", machines = machines.Where(m => m.CustomerId is null).Select(store.MachineJson).ToList() })
+                .ToList(),
             myRecentConnections = recent,
         });
     }

@@ -1,0 +1,62 @@
+using System.Windows.Forms;
+using JalteTix.Viewer;
+
+namespace JalteTix.Tests;
+
+/// <summary>The stand-in server the README's test command starts, and one WinForms UI thread for the whole run.</summary>
+internal static class TestEnv
+{
+    public static string Api =>
+        Environment.GetEnvironmentVariable("JALTETIX_TEST_SERVER")?.TrimEnd('/')
+        ?? throw new InvalidOperationException("JALTETIX_TEST_SERVER is not set: run tests/run.sh.");
+
+    public static string Hub => Api + "/remoteHub";
+
+    public const string Email = "ayse.yilmaz@anadolubilisim.com.tr";
+    public const string Password = "Ayse.1234";
+
+    public static async Task<string> LoginAsync()
+    {
+        var (token, _, error) = await RemoteApiClient.LoginAsync(Api, Email, Password);
+        Assert.Null(error);
+        return token!;
+    }
+
+    public static string NewDigits() => new Random(Guid.NewGuid().GetHashCode()).Next(100_000_000, 999_999_999).ToString();
+
+    private static readonly Lazy<Control> UiControl = new(() =>
+    {
+        Control? c = null;
+        var ready = new ManualResetEventSlim();
+        var t = new Thread(() =>
+        {
+            c = new Control();
+            c.CreateControl();
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        ready.Wait();
+        return c!;
+    });
+
+    /// <summary>A control on the UI thread, for WinFormsUiScheduler.</summary>
+    public static Control Ui => UiControl.Value;
+
+    public static T OnUi<T>(Func<T> f) => (T)Ui.Invoke(f);
+
+    /// <summary>Polls until the condition holds or the time is up.</summary>
+    public static async Task<bool> WaitUntil(Func<bool> condition, int seconds = 15)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < end)
+        {
+            if (condition())
+                return true;
+            await Task.Delay(100);
+        }
+
+        return condition();
+    }
+}
