@@ -1031,6 +1031,10 @@ public sealed class MainForm : Form
             return;
         }
 
+        // A busy or error text hides the ready indicator and stays until the next idle status.
+        if (!_statusReady.Available)
+            return;
+
         // With no remote windows open, the idle text is shown. Otherwise the open-session count is
         // kept in the text.
         if (_openRemoteForms.Count == 0)

@@ -57,7 +57,10 @@ internal sealed class ViewerAddCustomerForm : Form
         flow.Controls.Add(btnCancel);
         footer.Controls.Add(flow);
 
-        // Top-docked controls stack in reverse order of adding, so the last added sits on top.
+        // Top-docked controls stack in reverse order of adding, so the last added sits on top;
+        // the tab order still starts at the name.
+        _txtName.TabIndex = 0;
+        _txtCode.TabIndex = 1;
         var content = new Panel { Dock = DockStyle.Fill };
         content.Controls.Add(_txtCode);
         content.Controls.Add(lblCode);

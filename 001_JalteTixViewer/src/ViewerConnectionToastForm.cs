@@ -54,7 +54,8 @@ internal sealed class ViewerConnectionToastForm : Form
     {
         if (owner.IsDisposed)
             return;
-        new ViewerConnectionToastForm(owner, title, message, autoClose: true).Show(owner);
+        // Not owned: the remote window usually closes right after, and the toast must outlive it.
+        new ViewerConnectionToastForm(owner, title, message, autoClose: true).Show();
     }
 
     public static void ShowRemoteDisconnected(Form owner) =>

@@ -32,8 +32,6 @@ internal static class ViewerTheme
 
     public static Font CreateGroupsPanelTreeFont() => new(UiFontFamily, 9.5f, FontStyle.Regular, GraphicsUnit.Point);
 
-    public static Bitmap CreateMachineTreeStatusIcon(int size, bool online) => ViewerIcons.CreateMachineListStatusIcon(size, online);
-
     /// <summary>Durum çubuğundaki yeşil «hazır» noktası.</summary>
     public static Image CreateReadyStatusDot(int size)
     {
