@@ -19,17 +19,7 @@ internal sealed class SessionEndNoteForm : Form
 
     public SessionEndNoteForm(string? initialNote)
     {
-        Text = "Oturum notu";
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        StartPosition = FormStartPosition.CenterParent;
-        MinimizeBox = false;
-        MaximizeBox = false;
-        ShowInTaskbar = false;
-        AutoScaleMode = AutoScaleMode.Dpi;
-        ClientSize = new System.Drawing.Size(460, 240);
-        Font = new System.Drawing.Font(ViewerTheme.UiFontFamily, 9F);
-        BackColor = ViewerTheme.CardWhite;
-        Padding = new Padding(16);
+        ViewerDialogLayout.ApplyChrome(this, "Oturum notu", 460, 240);
 
         var lblHint = new Label
         {
@@ -45,17 +35,7 @@ internal sealed class SessionEndNoteForm : Form
         _txt.Text = initialNote ?? "";
         ViewerTheme.StyleTextBox(_txt);
 
-        var btnOk = new Button { Text = "Kaydet ve kapat", AutoSize = true, MinimumSize = new System.Drawing.Size(88, 32), DialogResult = DialogResult.OK };
-        var btnCancel = new Button { Text = "İptal", AutoSize = true, MinimumSize = new System.Drawing.Size(76, 32), DialogResult = DialogResult.Cancel };
-        ViewerTheme.StyleCompactFormFooterPrimary(btnOk);
-        ViewerTheme.StyleCompactFormFooterSecondary(btnCancel);
-        btnOk.Margin = new Padding(6, 0, 0, 0);
-
-        var footer = new Panel { Dock = DockStyle.Bottom, Height = 50, BackColor = ViewerTheme.FooterBar, Padding = new Padding(12, 8, 12, 8) };
-        var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false };
-        flow.Controls.Add(btnOk);
-        flow.Controls.Add(btnCancel);
-        footer.Controls.Add(flow);
+        var footer = ViewerDialogLayout.CreateFooter(this, "Kaydet ve kapat", out _);
 
         var content = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0, 0, 0, 12) };
         content.Controls.Add(_txt);
@@ -64,7 +44,6 @@ internal sealed class SessionEndNoteForm : Form
         Controls.Add(footer);
 
         // Enter adds a line in the note, so only Esc is bound.
-        CancelButton = btnCancel;
         LeanAppIcon.ApplyTo(this);
     }
 }

@@ -23,17 +23,7 @@ internal sealed class ViewerAddCustomerForm : Form
 
     public ViewerAddCustomerForm()
     {
-        Text = "Grup ekle";
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        StartPosition = FormStartPosition.CenterParent;
-        MinimizeBox = false;
-        MaximizeBox = false;
-        ShowInTaskbar = false;
-        AutoScaleMode = AutoScaleMode.Dpi;
-        ClientSize = new System.Drawing.Size(420, 230);
-        Font = new System.Drawing.Font(ViewerTheme.UiFontFamily, 9F);
-        BackColor = ViewerTheme.CardWhite;
-        Padding = new Padding(16);
+        ViewerDialogLayout.ApplyChrome(this, "Grup ekle", 420, 230);
 
         var lblName = new Label { Text = "Grup adı", Dock = DockStyle.Top, Height = 22, ForeColor = ViewerTheme.TextDark };
         _txtName.Dock = DockStyle.Top;
@@ -44,18 +34,8 @@ internal sealed class ViewerAddCustomerForm : Form
         _txtCode.MaxLength = 50;
         ViewerTheme.StyleTextBox(_txtCode);
 
-        var btnOk = new Button { Text = "Ekle", AutoSize = true, MinimumSize = new System.Drawing.Size(88, 32), DialogResult = DialogResult.OK };
-        var btnCancel = new Button { Text = "İptal", AutoSize = true, MinimumSize = new System.Drawing.Size(76, 32), DialogResult = DialogResult.Cancel };
-        ViewerTheme.StyleCompactFormFooterPrimary(btnOk);
-        ViewerTheme.StyleCompactFormFooterSecondary(btnCancel);
+        var footer = ViewerDialogLayout.CreateFooter(this, "Ekle", out var btnOk);
         ViewerIcons.SetButtonMdi2(btnOk, "E109", whiteOnBrand: true);
-        btnOk.Margin = new Padding(6, 0, 0, 0);
-
-        var footer = new Panel { Dock = DockStyle.Bottom, Height = 50, BackColor = ViewerTheme.FooterBar, Padding = new Padding(12, 8, 12, 8) };
-        var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false };
-        flow.Controls.Add(btnOk);
-        flow.Controls.Add(btnCancel);
-        footer.Controls.Add(flow);
 
         // Top-docked controls stack in reverse order of adding, so the last added sits on top;
         // the tab order still starts at the name.
@@ -70,7 +50,6 @@ internal sealed class ViewerAddCustomerForm : Form
         Controls.Add(footer);
 
         AcceptButton = btnOk;
-        CancelButton = btnCancel;
         LeanAppIcon.ApplyTo(this);
     }
 }

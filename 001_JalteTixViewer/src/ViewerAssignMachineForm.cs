@@ -15,17 +15,7 @@ internal sealed class ViewerAssignMachineForm : Form
     public ViewerAssignMachineForm(string machineLabel, IReadOnlyList<ViewerCatalogCustomer> customers)
     {
         _customers = customers;
-        Text = "Gruba ata";
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        StartPosition = FormStartPosition.CenterParent;
-        MinimizeBox = false;
-        MaximizeBox = false;
-        ShowInTaskbar = false;
-        AutoScaleMode = AutoScaleMode.Dpi;
-        ClientSize = new System.Drawing.Size(440, 340);
-        Font = new System.Drawing.Font(ViewerTheme.UiFontFamily, 9F);
-        BackColor = ViewerTheme.CardWhite;
-        Padding = new Padding(16);
+        ViewerDialogLayout.ApplyChrome(this, "Gruba ata", 440, 340);
 
         var lblInfo = new Label
         {
@@ -40,25 +30,8 @@ internal sealed class ViewerAssignMachineForm : Form
         foreach (var c in customers)
             _list.Items.Add(c.ListLabel);
 
-        var btnOk = new Button { Text = "Ata", AutoSize = true, MinimumSize = new System.Drawing.Size(88, 32), DialogResult = DialogResult.OK };
-        var btnCancel = new Button { Text = "İptal", AutoSize = true, MinimumSize = new System.Drawing.Size(76, 32), DialogResult = DialogResult.Cancel };
-        ViewerTheme.StyleCompactFormFooterPrimary(btnOk);
-        ViewerTheme.StyleCompactFormFooterSecondary(btnCancel);
+        var footer = ViewerDialogLayout.CreateFooter(this, "Ata", out var btnOk);
         ViewerIcons.SetButtonMdi2(btnOk, "E73E", whiteOnBrand: true);
-        btnOk.Margin = new Padding(6, 0, 0, 0);
-        _list.DoubleClick += (_, _) =>
-        {
-            if (_list.SelectedIndex < 0)
-                return;
-            DialogResult = DialogResult.OK;
-            Close();
-        };
-
-        var footer = new Panel { Dock = DockStyle.Bottom, Height = 50, BackColor = ViewerTheme.FooterBar, Padding = new Padding(12, 8, 12, 8) };
-        var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false };
-        flow.Controls.Add(btnOk);
-        flow.Controls.Add(btnCancel);
-        footer.Controls.Add(flow);
 
         var content = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0, 0, 0, 12) };
         content.Controls.Add(_list);
@@ -67,7 +40,6 @@ internal sealed class ViewerAssignMachineForm : Form
         Controls.Add(footer);
 
         AcceptButton = btnOk;
-        CancelButton = btnCancel;
         LeanAppIcon.ApplyTo(this);
     }
 }

@@ -1,35 +1,9 @@
 // Stand-in for the program's server (not ours): the /remoteHub relay between hosts and viewers.
+using JalteTix.AgentCore;
+using JalteTix.Viewer;
 using Microsoft.AspNetCore.SignalR;
 
 namespace JalteTixServer;
-
-public sealed class RemoteSessionPreviewResult
-{
-    public bool Online { get; set; }
-    public bool AllowAccessPasswordPrompt { get; set; }
-    public string? Message { get; set; }
-}
-
-public sealed class RemoteAccessVerifyResult
-{
-    public bool Ok { get; set; }
-    public string? Message { get; set; }
-}
-
-public sealed class RemoteAccessBeginResult
-{
-    public bool Success { get; set; }
-    public string? Message { get; set; }
-}
-
-public sealed class MonitorListItem
-{
-    public int Index { get; set; }
-    public string Label { get; set; } = "";
-    public int Width { get; set; }
-    public int Height { get; set; }
-    public bool IsPrimary { get; set; }
-}
 
 public sealed class RemoteHub(Store store) : Hub
 {
