@@ -129,6 +129,56 @@ public class HostSessionTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Pasted_files_arrive_together_on_the_sharing_clipboard()
+    {
+        Assert.True(await ConnectAsync());
+        var sources = new[] { "a", "b" }.Select(n => Path.Combine(Path.GetTempPath(), $"pano-{n}-{_sid}.txt")).ToArray();
+        foreach (var f in sources)
+            File.WriteAllText(f, "içerik " + f);
+        string[] arrived = Array.Empty<string>();
+        try
+        {
+            Assert.True(await _viewer.SendClipboardFilesToAgentAsync(sources, null));
+            Assert.True(await TestEnv.WaitUntil(() =>
+                (arrived = TestEnv.OnUi(() => Clipboard.GetFileDropList().Cast<string>().ToArray())).Length == 2));
+            Assert.Equal(sources.Select(Path.GetFileName), arrived.Select(Path.GetFileName));
+            Assert.Equal(sources.Select(File.ReadAllText), arrived.Select(File.ReadAllText));
+        }
+        finally
+        {
+            foreach (var f in arrived)
+                File.Delete(f);
+        }
+    }
+
+    [Fact]
+    public async Task Files_copied_on_the_sharing_side_come_back_in_chunks()
+    {
+        string? name = null;
+        var received = new List<byte>();
+        var done = false;
+        _viewer.DownloadBegin += (_, n, _) => name = n;
+        _viewer.DownloadChunk += (_, _, b64, last) =>
+        {
+            received.AddRange(Convert.FromBase64String(b64));
+            done |= last;
+        };
+        Assert.True(await ConnectAsync());
+        // The first clipboard read after a viewer joins is only the baseline.
+        await Task.Delay(2500);
+        var file = Path.Combine(Path.GetTempPath(), "indir-" + _sid + ".bin");
+        File.WriteAllBytes(file, Enumerable.Range(0, 300_000).Select(i => (byte)i).ToArray());
+        TestEnv.OnUi(() =>
+        {
+            Clipboard.SetFileDropList(new System.Collections.Specialized.StringCollection { file });
+            return 0;
+        });
+        Assert.True(await TestEnv.WaitUntil(() => done));
+        Assert.Equal(Path.GetFileName(file), name);
+        Assert.Equal(File.ReadAllBytes(file), received.ToArray());
+    }
+
+    [Fact]
     public async Task Input_lock_comes_back_not_applied()
     {
         string? notApplied = null;
