@@ -13,6 +13,7 @@ public class HostSessionTests : IAsyncLifetime
     private readonly string _sid = TestEnv.NewDigits();
     private bool _approve = true;
     private string? _secretSeen;
+    private string? _labelSeen;
 
     public HostSessionTests()
     {
@@ -21,6 +22,7 @@ public class HostSessionTests : IAsyncLifetime
         _host.IncomingRemoteAccessRequest += (id, label, secret) =>
         {
             _secretSeen = secret;
+            _labelSeen = label;
             _ = _host.RespondRemoteAccessRequestAsync(id, _approve);
         };
     }
@@ -60,7 +62,47 @@ public class HostSessionTests : IAsyncLifetime
     public async Task Rejected_request_does_not_connect()
     {
         _approve = false;
+        var asked = System.Diagnostics.Stopwatch.StartNew();
         Assert.False(await ConnectAsync());
+        // The host saw the request, and the answer came well before the server's 120 s approval timeout.
+        Assert.Equal("Test izleyici", _labelSeen);
+        Assert.True(asked.Elapsed < TimeSpan.FromSeconds(30), "answered after " + asked.Elapsed);
+    }
+
+    [Fact]
+    public async Task Keys_characters_clicks_and_wheel_steps_reach_the_sharing_side_as_SendInput()
+    {
+        // stubs/user32 appends one line per input to this file.
+        var log = Path.Combine(Path.GetTempPath(), "sendinput-" + _sid + ".log");
+        Environment.SetEnvironmentVariable("JALTETIX_SENDINPUT_LOG", log);
+        try
+        {
+            Assert.True(await ConnectAsync());
+            await _viewer.SendKeyEventAsync(0x25, true); // left arrow: an extended key
+            await _viewer.SendKeyEventAsync(0x25, false);
+            await _viewer.SendUnicodeTypeCharAsync('ş');
+            await _viewer.SendMouseButtonAsync(2, true);
+            await _viewer.SendMouseButtonAsync(2, false);
+            await _viewer.SendMouseWheelAsync(-120);
+            var expected = new[]
+            {
+                "keyboard wVk=0x25 wScan=0x0 dwFlags=0x1",
+                "keyboard wVk=0x25 wScan=0x0 dwFlags=0x3",
+                "keyboard wVk=0x0 wScan=0x15f dwFlags=0x4",
+                "keyboard wVk=0x0 wScan=0x15f dwFlags=0x6",
+                "mouse dx=0 dy=0 mouseData=0 dwFlags=0x8",
+                "mouse dx=0 dy=0 mouseData=0 dwFlags=0x10",
+                "mouse dx=0 dy=0 mouseData=-120 dwFlags=0x800",
+            };
+            string[] lines = Array.Empty<string>();
+            await TestEnv.WaitUntil(() => (lines = File.Exists(log) ? File.ReadAllLines(log) : lines).Length > expected.Length || lines.SequenceEqual(expected));
+            Assert.Equal(expected, lines);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("JALTETIX_SENDINPUT_LOG", null);
+            File.Delete(log);
+        }
     }
 
     [Fact]
@@ -140,7 +182,7 @@ public class HostSessionTests : IAsyncLifetime
         {
             Assert.True(await _viewer.SendClipboardFilesToAgentAsync(sources, null));
             Assert.True(await TestEnv.WaitUntil(() =>
-                (arrived = TestEnv.OnUi(() => Clipboard.GetFileDropList().Cast<string>().ToArray())).Length == 2));
+                (arrived = TestEnv.OnUi(() => Clipboard.GetFileDropList()?.Cast<string>().ToArray() ?? Array.Empty<string>())).Length == 2));
             Assert.Equal(sources.Select(Path.GetFileName), arrived.Select(Path.GetFileName));
             Assert.Equal(sources.Select(File.ReadAllText), arrived.Select(File.ReadAllText));
         }

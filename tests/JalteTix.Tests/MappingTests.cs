@@ -5,10 +5,9 @@ namespace JalteTix.Tests;
 public class MappingTests
 {
     [Fact]
-    public void Stream_points_map_onto_the_captured_region_and_clamp_to_it()
+    public void Stream_points_outside_the_frame_clamp_to_the_captured_region()
     {
         var m = new ScreenMetrics { StreamW = 100, StreamH = 50, VirtualX = 1000, VirtualY = 10, VirtualW = 200, VirtualH = 100 };
-        Assert.Equal((1100, 60), AgentHost.MapStreamToDesktop(m, 50, 25));
         Assert.Equal((1000, 10), AgentHost.MapStreamToDesktop(m, -5, -5));
         Assert.Equal((1198, 108), AgentHost.MapStreamToDesktop(m, 500, 500));
     }

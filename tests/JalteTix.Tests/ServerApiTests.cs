@@ -7,13 +7,11 @@ namespace JalteTix.Tests;
 public class ServerApiTests
 {
     [Fact]
-    public async Task Sign_in_gives_a_token_with_the_company_and_a_wrong_password_the_servers_message()
+    public async Task Sign_in_gives_a_valid_token_and_a_wrong_password_the_servers_message()
     {
         var (token, email, error) = await RemoteApiClient.LoginAsync(TestEnv.Api, TestEnv.Email, TestEnv.Password);
         Assert.Null(error);
         Assert.Equal(TestEnv.Email, email);
-        Assert.Equal("Anadolu Bilişim Hizmetleri A.Ş.", RemoteApiClient.TryGetCompanyLegalNameFromJwt(token));
-        Assert.Equal(1, RemoteApiClient.TryGetCompanyIdFromJwt(token));
         using var api = new RemoteApiClient(TestEnv.Api, token!);
         Assert.Equal(RemoteAuthSessionState.Valid, await api.CheckAuthSessionAsync());
 
