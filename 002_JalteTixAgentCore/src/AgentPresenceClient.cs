@@ -35,7 +35,7 @@ public sealed class AgentPresenceClient : IDisposable
             stableMachineKey,
             customerId,
             lastSessionDigits,
-            machineName = Environment.OSVersion.ToString(),
+            machineName = Environment.MachineName,
             agentVersion = assemblyVer,
             clientInfo = (string?)null,
             isConnected = true

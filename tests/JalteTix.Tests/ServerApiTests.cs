@@ -56,6 +56,9 @@ public class ServerApiTests
         Assert.NotNull(tree);
         var text = tree!.RootElement.GetRawText();
         Assert.Contains(key, text);
+        // The machine is listed under this PC's name.
+        var machine = ViewerMyTreeParser.ParseMachineFolders(tree).SelectMany(f => f.Machines).Single(m => m.NormalizedDigits == digits);
+        Assert.EndsWith("-" + Environment.MachineName, machine.DisplayLabel);
     }
 
     [Fact]
