@@ -529,8 +529,8 @@ public sealed class MainForm : Form
         _btnAssignMachine.Enabled = false;
         ViewerTheme.StyleCompactSecondaryButton(_btnAssignMachine);
         ViewerIcons.SetButtonMdi2(_btnAssignMachine, "E7C1", false);
-        // The right-clicked node takes priority. Toolbar clicks, which reset it, fall back to the
-        // selected node.
+        // The context node follows the selection, and a right-click selects its node too, so the
+        // toolbar acts on the selected machine.
         _btnAssignMachine.Click += async (_, _) => await ShowAssignMachineDialogAsync(_treeContextMenuNode ?? _treeMachines.SelectedNode);
         machinesToolbar.Controls.Add(_btnMachineListRefresh);
         machinesToolbar.Controls.Add(_btnMachineListCollapse);
@@ -541,12 +541,14 @@ public sealed class MainForm : Form
             ImageSize = new Size(14, 14),
             ColorDepth = ColorDepth.Depth32Bit,
         };
-        // The images are added in the order online, then offline. Tree leaves rely on index 0 for
-        // online and 1 for offline.
+        // The images are added in the order online, offline, then blank. Tree leaves rely on index
+        // 0 for online and 1 for offline; folders use the blank 2, since a node without an image
+        // would show the tree's default, index 0.
         using (var onBmp = ViewerIcons.CreateMachineListStatusIcon(12, true))
             machinesStatusImages.Images.Add((Image)new Bitmap(onBmp));
         using (var offBmp = ViewerIcons.CreateMachineListStatusIcon(12, false))
             machinesStatusImages.Images.Add((Image)new Bitmap(offBmp));
+        machinesStatusImages.Images.Add(new Bitmap(14, 14));
         _treeMachines.Dock = DockStyle.Fill;
         _treeMachines.BorderStyle = BorderStyle.FixedSingle;
         _treeMachines.HideSelection = false;
@@ -841,9 +843,14 @@ public sealed class MainForm : Form
         // One check runs right away, then every 60 s. A revoked token is noticed without waiting a
         // full interval.
         _ = CheckAuthSessionOnTimerAsync();
-        _sessionValidTimer = new System.Windows.Forms.Timer { Interval = 60_000 };
-        _sessionValidTimer.Tick += (_, _) => _ = CheckAuthSessionOnTimerAsync().ConfigureAwait(false);
-        _sessionValidTimer.Start();
+        // The awaits above may have left the UI thread, and a WinForms timer only ticks on the
+        // thread that started it, so the timer is started there.
+        BeginInvoke(new Action(() =>
+        {
+            _sessionValidTimer = new System.Windows.Forms.Timer { Interval = 60_000 };
+            _sessionValidTimer.Tick += (_, _) => _ = CheckAuthSessionOnTimerAsync().ConfigureAwait(false);
+            _sessionValidTimer.Start();
+        }));
     }
 
     private async Task StopMachineDirectoryHubAsync()
@@ -869,14 +876,13 @@ public sealed class MainForm : Form
         if (string.IsNullOrWhiteSpace(jwt))
             return;
         var hubUrl = apiBaseUrl.TrimEnd('/') + "/machineDirectoryHub";
-        var handler = new HttpClientHandler();
         var conn = new HubConnectionBuilder()
             .WithUrl(hubUrl, o =>
             {
                 o.AccessTokenProvider = () => Task.FromResult<string?>(jwt);
-                // The factory always returns the same handler instance, so every transport attempt
-                // and reconnect shares it.
-                o.HttpMessageHandlerFactory = _ => handler;
+                // The factory returns a fresh handler for each connection: the connection disposes
+                // its handler when it stops, and a reconnect with a disposed one never gets through.
+                o.HttpMessageHandlerFactory = _ => new HttpClientHandler();
                 o.Transports = HttpTransportType.WebSockets | HttpTransportType.ServerSentEvents | HttpTransportType.LongPolling;
             })
             .WithAutomaticReconnect(new ViewerSignalRReconnectPolicy())
@@ -1291,7 +1297,7 @@ public sealed class MainForm : Form
             // server give the same status text.
             if (!ok)
             {
-                await client.DisposeAsync().ConfigureAwait(false);
+                await client.DisposeAsync().ConfigureAwait(true);
                 SetBusyStatus("Reddedildi (gizli anahtar veya sunucu).");
                 return;
             }
@@ -1316,7 +1322,7 @@ public sealed class MainForm : Form
         catch (Exception ex)
         {
             // On an exception the client is disposed here, since no window owns it yet.
-            await client.DisposeAsync().ConfigureAwait(false);
+            await client.DisposeAsync().ConfigureAwait(true);
             SetBusyStatus("Hata: " + ex.Message);
         }
         finally
@@ -1726,7 +1732,7 @@ public sealed class MainForm : Form
             if (list.Count == 0)
                 continue;
             var tn = _treeMachines.Nodes.Add(fold.Caption);
-            tn.ImageIndex = -1;
+            tn.ImageIndex = tn.SelectedImageIndex = 2;
             foreach (var m in list)
             {
                 var leaf = tn.Nodes.Add(m.DisplayLabel);
@@ -1749,6 +1755,7 @@ public sealed class MainForm : Form
 
     private void MachineTreeAfterSelect(object? sender, TreeViewEventArgs e)
     {
+        _treeContextMenuNode = e.Node;
         // Only machine leaves with at least six digits overwrite the partner box. Folder clicks
         // leave it as it is.
         if (e.Node?.Tag is not MachineTreeNodeTag tag || tag.NormalizedDigits.Length < 6)
@@ -1763,9 +1770,9 @@ public sealed class MainForm : Form
 
     private void MachineTreeMouseDown(object? sender, MouseEventArgs e)
     {
-        // The context node is reset on every press. Only a right-click on a node sets it, so
-        // left-click actions use SelectedNode.
-        _treeContextMenuNode = null;
+        // The context node goes back to the selection on every press, and AfterSelect moves it
+        // along with the selection. A right-click sets it to the node under the pointer.
+        _treeContextMenuNode = _treeMachines.SelectedNode;
         if (e.Button is not MouseButtons.Right)
             return;
         var node = _treeMachines.GetNodeAt(e.X, e.Y);

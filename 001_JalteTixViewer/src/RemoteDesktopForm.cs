@@ -1128,15 +1128,19 @@ namespace JalteTix.Viewer
 
         /// <summary>
         /// Marks the session as disconnected before Close so no more input is forwarded while the
-        /// close flow runs. For hub-logged sessions, OnFormClosing still runs the note dialog.
+        /// window closes. Hub-logged sessions stay connected: OnFormClosing still runs the note
+        /// dialog, and cancelling it keeps the session going.
         /// </summary>
         private void CloseSession()
         {
-            _connected = false;
-            _remoteKeyboardCapture = false;
-            _vkHeld.Clear();
             if (!_sessionLogViaHub)
+            {
+                _connected = false;
+                _remoteKeyboardCapture = false;
+                _vkHeld.Clear();
                 _allowClose = true;
+            }
+
             Close();
         }
 
@@ -1382,7 +1386,8 @@ namespace JalteTix.Viewer
                 return;
 
             // Ctrl+harf: yazma değil; physical Ctrl+KeyDown triggers Ctrl+C/Ctrl+V on host (do not double-send).
-            if (ModifierKeys == Keys.Control)
+            // The same holds for every Ctrl or Alt combination KeyDown sent, AltGr (Ctrl+Alt) characters included.
+            if ((ModifierKeys & (Keys.Control | Keys.Alt)) != 0)
                 return;
             // Control characters (Backspace, Enter, Tab, Escape) are already sent as virtual keys
             // in KeyDown.

@@ -255,8 +255,6 @@ public sealed class ViewerHubClient : IAsyncDisposable
         _viewerStableMachineKey = (viewerStableMachineKey ?? "").Trim();
         _accessToken = string.IsNullOrWhiteSpace(accessToken) ? null : accessToken.Trim();
 
-        var handler = new HttpClientHandler();
-
         var connViewerUrl = AppendStableQueryToHubUrl(hubUrl.Trim(), "vsk", _viewerStableMachineKey);
         var conn = new HubConnectionBuilder()
             .WithUrl(connViewerUrl, o =>
@@ -264,7 +262,9 @@ public sealed class ViewerHubClient : IAsyncDisposable
                 var tok = _accessToken;
                 if (tok is { Length: > 0 })
                     o.AccessTokenProvider = () => Task.FromResult<string?>(_accessToken);
-                o.HttpMessageHandlerFactory = _ => handler;
+                // A fresh handler per connection: the connection disposes its handler when it
+                // stops, and a reconnect with a disposed one never gets through.
+                o.HttpMessageHandlerFactory = _ => new HttpClientHandler();
                 o.ApplicationMaxBufferSize = 12 * 1024 * 1024;
                 o.TransportMaxBufferSize = 12 * 1024 * 1024;
                 o.Transports = HttpTransportType.WebSockets | HttpTransportType.ServerSentEvents | HttpTransportType.LongPolling;
@@ -307,19 +307,28 @@ public sealed class ViewerHubClient : IAsyncDisposable
             await ReregisterAsync().ConfigureAwait(false);
         };
 
-        await conn.StartAsync(ct).ConfigureAwait(false);
-
-        if (!await RunRemoteAccessHandshakeAsync(conn, ct).ConfigureAwait(false))
+        try
         {
-            await conn.DisposeAsync().ConfigureAwait(false);
-            return false;
+            await conn.StartAsync(ct).ConfigureAwait(false);
+
+            if (!await RunRemoteAccessHandshakeAsync(conn, ct).ConfigureAwait(false))
+            {
+                await conn.DisposeAsync().ConfigureAwait(false);
+                return false;
+            }
+
+            var ok = await conn.InvokeAsync<bool>("FinalizeRemoteAccess", _sessionId, NullIfEmpty(_secret), ct).ConfigureAwait(false);
+            if (!ok)
+            {
+                await conn.DisposeAsync().ConfigureAwait(false);
+                return false;
+            }
         }
-
-        var ok = await conn.InvokeAsync<bool>("FinalizeRemoteAccess", _sessionId, NullIfEmpty(_secret), ct).ConfigureAwait(false);
-        if (!ok)
+        catch
         {
+            // The connection is not stored yet, so nothing else would ever dispose it.
             await conn.DisposeAsync().ConfigureAwait(false);
-            return false;
+            throw;
         }
 
         _connection = conn;
@@ -368,22 +377,26 @@ public sealed class ViewerHubClient : IAsyncDisposable
 
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(125));
             var ok = await RunRemoteAccessHandshakeAsync(_connection!, timeout.Token).ConfigureAwait(false);
-            if (!ok)
-                return;
-                
-            var finalized = await _connection!.InvokeAsync<bool>(
+            var finalized = ok && await _connection!.InvokeAsync<bool>(
                 "FinalizeRemoteAccess", 
                 _sessionId, 
                 NullIfEmpty(_secret), 
                 timeout.Token).ConfigureAwait(false);
             
             if (finalized)
+            {
                 Reconnected?.Invoke();
+                return;
+            }
         }
         catch
         {
-            // ignore
+            // Handled below like a refusal.
         }
+
+        // The session was not joined again: the connection is stopped, so Closed tells the window.
+        if (_connection is { } c)
+            await c.StopAsync().ConfigureAwait(false);
     }
 
     public Task SendMouseMoveAsync(int x, int y) =>

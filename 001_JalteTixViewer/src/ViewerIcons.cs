@@ -171,7 +171,7 @@ internal static class ViewerIcons
             using var br = new SolidBrush(fg);
             // The shared GenericTypographic instance is cloned so it is not mutated. Its removed
             // padding keeps the glyph centred on its own ink.
-            var fmt = (StringFormat)StringFormat.GenericTypographic.Clone();
+            using var fmt = (StringFormat)StringFormat.GenericTypographic.Clone();
             fmt.Alignment = StringAlignment.Center;
             fmt.LineAlignment = StringAlignment.Center;
             fmt.FormatFlags |= StringFormatFlags.FitBlackBox;

@@ -77,9 +77,11 @@ internal sealed class ViewerMachineFriendlyNameForm : Form
         footer.Controls.Add(flow);
 
         var content = new Panel { Dock = DockStyle.Fill };
-        content.Controls.Add(lblInfo);
-        content.Controls.Add(lblHint);
+        // The last control added docks first, so the top-docked rows are added bottom-up: the
+        // machine label ends up on top, the text box below the hint.
         content.Controls.Add(_txt);
+        content.Controls.Add(lblHint);
+        content.Controls.Add(lblInfo);
         // Content is added before the footer so the footer claims the bottom edge first. The Fill
         // panel then gets only the remaining space.
         Controls.Add(content);

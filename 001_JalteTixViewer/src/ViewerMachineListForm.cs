@@ -125,6 +125,9 @@ internal sealed class ViewerMachineListForm : Form
             stateImages.Images.Add(new Bitmap(imgOn));
         using (var imgOff = ViewerIcons.CreateMachineListStatusIcon(12, false))
             stateImages.Images.Add(new Bitmap(imgOff));
+        // Folders take this blank one: a node without an image would show the tree's default,
+        // index 0.
+        stateImages.Images.Add(new Bitmap(14, 14));
 
         _treeMachines.Dock = DockStyle.Fill;
         _treeMachines.BorderStyle = BorderStyle.FixedSingle;
@@ -271,7 +274,7 @@ internal sealed class ViewerMachineListForm : Form
                 continue;
 
             var parent = _treeMachines.Nodes.Add(folder.Caption);
-            parent.ImageIndex = -1;
+            parent.ImageIndex = parent.SelectedImageIndex = 2;
             foreach (var m in forFolder)
             {
                 var cn = parent.Nodes.Add(m.DisplayLabel);
@@ -294,6 +297,8 @@ internal sealed class ViewerMachineListForm : Form
 
     private void TreeAfterSelect(object? sender, TreeViewEventArgs e)
     {
+        // The menu follows the selection, also one made with the keyboard.
+        _treeContextMenuNode = e.Node;
         // Six digits is the minimum session number length. The request, secure connect and context
         // menu checks all use the same limit.
         if (e.Node?.Tag is MachineTreeNodeTag { NormalizedDigits.Length: >= 6 } tag)
@@ -334,12 +339,12 @@ internal sealed class ViewerMachineListForm : Form
     }
 
     /// <summary>
-    /// The context node is cleared on every click, so a left click never leaves a stale target for
-    /// the menu.
+    /// The context node goes back to the selection on every click, so a left click never leaves a
+    /// stale target for the menu.
     /// </summary>
     private void TreeMouseDown(object? sender, MouseEventArgs e)
     {
-        _treeContextMenuNode = null;
+        _treeContextMenuNode = _treeMachines.SelectedNode;
         if (e.Button != MouseButtons.Right)
             return;
         var node = _treeMachines.GetNodeAt(e.X, e.Y);

@@ -167,7 +167,7 @@ namespace JalteTix.Viewer
         private static MachineListRowVm MapRecentConnectionRow(JsonElement m)
         {
             // A missing or non-Int64 id becomes 0.
-            var id = m.TryGetProperty("id", out var idEl) && idEl.TryGetInt64(out var vId) ? vId : 0L;
+            var id = m.TryGetProperty("id", out var idEl) && idEl.ValueKind == JsonValueKind.Number && idEl.TryGetInt64(out var vId) ? vId : 0L;
             var disp = ReadString(m, "displayName");
             var st = ReadString(m, "stableMachineKey");
             var friendly = ReadString(m, "friendlyName");
@@ -197,7 +197,7 @@ namespace JalteTix.Viewer
 
             foreach (var m in machines.EnumerateArray())
             {
-                var id = m.TryGetProperty("id", out var idEl) && idEl.TryGetInt64(out var vId) ? vId : 0L;
+                var id = m.TryGetProperty("id", out var idEl) && idEl.ValueKind == JsonValueKind.Number && idEl.TryGetInt64(out var vId) ? vId : 0L;
                 var disp = ReadString(m, "displayName");
                 var st = ReadString(m, "stableMachineKey");
                 var friendly = ReadString(m, "friendlyName");

@@ -106,6 +106,17 @@ public class HostSessionTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_dropped_connection_comes_back_and_joins_the_session_again()
+    {
+        using var relay = new TcpRelay(new Uri(TestEnv.Api).Port);
+        var back = false;
+        _viewer.Reconnected += () => back = true;
+        Assert.True(await _viewer.ConnectAsync($"http://127.0.0.1:{relay.Port}/remoteHub", _sid, "", "Test izleyici", "viewer-" + _sid, null, true));
+        relay.DropAll();
+        Assert.True(await TestEnv.WaitUntil(() => back, 30));
+    }
+
+    [Fact]
     public async Task Access_password_is_checked_before_the_host_is_asked()
     {
         var preview = await ViewerHubClient.PreviewRemoteSessionConnectAsync(TestEnv.Hub, _sid, "v", null);

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Windows.Forms;
 using JalteTix.Viewer;
 
@@ -66,6 +67,73 @@ public class MainWindowTests
     }
 
     [Fact]
+    public async Task The_revocation_check_ticks_on_the_window_thread()
+    {
+        var f = Open(TestEnv.NewDigits(), await TestEnv.LoginAsync());
+        try
+        {
+            var field = typeof(MainForm).GetField("_sessionValidTimer", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            System.Windows.Forms.Timer? timer = null;
+            Assert.True(await TestEnv.WaitUntil(() => (timer = TestEnv.OnUi(() => (System.Windows.Forms.Timer?)field.GetValue(f))) is not null));
+            // The 60 s interval is shortened; a timer started off the window thread never ticks.
+            var ticked = false;
+            TestEnv.OnUi(() =>
+            {
+                timer!.Tick += (_, _) => ticked = true;
+                timer.Interval = 100;
+                return 0;
+            });
+            Assert.True(await TestEnv.WaitUntil(() => ticked, 5));
+        }
+        finally
+        {
+            Close(f);
+        }
+    }
+
+    [Fact]
+    public async Task A_refusal_stays_in_the_status_while_the_share_runs()
+    {
+        var f = Open(TestEnv.NewDigits(), null);
+        try
+        {
+            var status = TestEnv.OnUi(() => All(f).OfType<StatusStrip>().SelectMany(s => s.Items.OfType<ToolStripStatusLabel>()).ToList());
+            Assert.True(await TestEnv.WaitUntil(() => TestEnv.OnUi(() => status.Any(l => l.Text.StartsWith("Yerel paylaşım: sunucuya ID ile kayıtlı")))));
+            TestEnv.OnUi(() =>
+            {
+                f.SetPartnerSessionDigitsFromList("123");
+                Find<Button>(f, b => b.Text == "Bağlantı kur").PerformClick();
+                return 0;
+            });
+            // Well past the share's 500 ms status tick.
+            await Task.Delay(1500);
+            Assert.Contains(TestEnv.OnUi(() => status.Select(l => l.Text).ToList()), t => t == "Karşı oturum ID girin.");
+        }
+        finally
+        {
+            Close(f);
+        }
+    }
+
+    [Fact]
+    public void Rename_dialog_shows_the_machine_above_the_hint_and_the_name_box()
+    {
+        var tops = TestEnv.OnUi(() =>
+        {
+            using var d = new ViewerMachineFriendlyNameForm("222333444-KASA-PC", "Kasa");
+            d.Show();
+            var labels = All(d).OfType<Label>().ToList();
+            return new[]
+            {
+                labels.Single(l => l.Text.StartsWith("Makine:")).Top,
+                labels.Single(l => l.Text.StartsWith("Listede görünecek ad")).Top,
+                All(d).OfType<TextBox>().Single().Top,
+            };
+        });
+        Assert.Equal(tops.OrderBy(t => t), tops);
+    }
+
+    [Fact]
     public async Task A_directory_change_elsewhere_refreshes_the_list_at_once()
     {
         var token = await TestEnv.LoginAsync();
@@ -99,6 +167,46 @@ public class MainWindowTests
             Assert.True(await TestEnv.WaitUntil(() =>
                 ViewerHubClient.PreviewRemoteSessionConnectAsync(TestEnv.Hub, digits, "v", null).GetAwaiter().GetResult() is { Online: true, AllowAccessPasswordPrompt: true }));
             Assert.True(await viewer.ConnectAsync(TestEnv.Hub, digits, "Gizli9", "Test", "v", null, requestPermissionOnly: false));
+        }
+        finally
+        {
+            Close(f);
+        }
+    }
+
+    [Fact]
+    public async Task Cancelling_the_end_note_keeps_the_session_and_saving_it_closes_the_window()
+    {
+        var token = await TestEnv.LoginAsync();
+        var digits = TestEnv.NewDigits();
+        var f = Open(digits, token, "Gizli9");
+        try
+        {
+            var viewer = new ViewerHubClient();
+            Assert.True(await TestEnv.WaitUntil(() =>
+                ViewerHubClient.PreviewRemoteSessionConnectAsync(TestEnv.Hub, digits, "v", null).GetAwaiter().GetResult().Online));
+            Assert.True(await viewer.ConnectAsync(TestEnv.Hub, digits, "Gizli9", "Test", "v", token, requestPermissionOnly: false));
+            var remote = TestEnv.OnUi(() =>
+            {
+                var r = new RemoteDesktopForm(f, viewer, digits, "Test", true, TestEnv.Api, token);
+                r.Show();
+                return r;
+            });
+            var connected = typeof(RemoteDesktopForm).GetField("_connected", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            foreach (var result in new[] { DialogResult.Cancel, DialogResult.OK })
+            {
+                TestEnv.OnUi(() => { Find<Button>(remote, b => b.Text == "Oturumu kapat").PerformClick(); return 0; });
+                SessionEndNoteForm? note = null;
+                Assert.True(await TestEnv.WaitUntil(() => (note = TestEnv.OnUi(() => Application.OpenForms.OfType<SessionEndNoteForm>().FirstOrDefault())) is not null));
+                TestEnv.OnUi(() => note!.DialogResult = result);
+                if (result == DialogResult.Cancel)
+                {
+                    await Task.Delay(500);
+                    Assert.True(TestEnv.OnUi(() => !remote.IsDisposed && (bool)connected.GetValue(remote)!));
+                }
+            }
+
+            Assert.True(await TestEnv.WaitUntil(() => TestEnv.OnUi(() => remote.IsDisposed)));
         }
         finally
         {

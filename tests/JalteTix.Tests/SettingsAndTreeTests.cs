@@ -80,14 +80,18 @@ public class SettingsAndTreeTests
               "myRecentConnections": [
                   { "id": 0, "lastSessionDigits": "999888777", "hasCustomer": false },
                   { "id": 2, "lastSessionDigits": "222333444", "hasCustomer": true },
-                  { "id": 0, "lastSessionDigits": "123" } ]
+                  { "id": 0, "lastSessionDigits": "123" },
+                  { "id": null, "lastSessionDigits": "777666555" },
+                  { "id": "8", "lastSessionDigits": "555444333" } ]
             }
             """);
 
         var folders = ViewerMyTreeParser.ParseMachineFolders(doc);
 
         Assert.Equal(new[] { "Bağlantılarım (Tanımsız)", "—", "Merkez — Kasa" }, folders.Select(f => f.Caption));
-        Assert.Equal("999888777", Assert.Single(folders[0].Machines).DisplayLabel);
+        // Ids that are not numbers become 0, so those rows stay in the folder.
+        Assert.Equal(new[] { "999888777", "777666555", "555444333" }, folders[0].Machines.Select(m => m.DisplayLabel));
+        Assert.All(folders[0].Machines, m => Assert.Equal(0, m.Id));
         Assert.Equal("444555666", Assert.Single(folders[1].Machines).DisplayLabel);
         var kasa = folders[2].Machines;
         Assert.Equal(new[] { "222333444-KASA-PC", "k3" }, kasa.Select(m => m.DisplayLabel));

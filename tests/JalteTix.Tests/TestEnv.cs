@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Windows.Forms;
 using JalteTix.Viewer;
 
@@ -58,5 +60,57 @@ internal static class TestEnv
         }
 
         return condition();
+    }
+}
+
+/// <summary>Forwards loopback connections to the stand-in and can cut all of them at once, as a network drop would.</summary>
+internal sealed class TcpRelay : IDisposable
+{
+    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    private readonly List<TcpClient> _open = new();
+
+    public TcpRelay(int targetPort)
+    {
+        _listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                TcpClient a;
+                try
+                {
+                    a = await _listener.AcceptTcpClientAsync();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+
+                var b = new TcpClient();
+                await b.ConnectAsync(IPAddress.Loopback, targetPort);
+                lock (_open)
+                    _open.AddRange(new[] { a, b });
+                _ = a.GetStream().CopyToAsync(b.GetStream()).ContinueWith(_ => b.Close());
+                _ = b.GetStream().CopyToAsync(a.GetStream()).ContinueWith(_ => a.Close());
+            }
+        });
+    }
+
+    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+    public void DropAll()
+    {
+        lock (_open)
+        {
+            foreach (var c in _open)
+                c.Close();
+            _open.Clear();
+        }
+    }
+
+    public void Dispose()
+    {
+        _listener.Stop();
+        DropAll();
     }
 }
