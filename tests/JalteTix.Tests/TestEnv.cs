@@ -29,18 +29,30 @@ internal static class TestEnv
     private static readonly Lazy<Control> UiControl = new(() =>
     {
         Control? c = null;
+        Exception? failed = null;
         var ready = new ManualResetEventSlim();
         var t = new Thread(() =>
         {
-            c = new Control();
-            c.CreateControl();
+            try
+            {
+                c = new Control();
+                c.CreateControl();
+            }
+            catch (Exception ex)
+            {
+                // Mono now and then cannot open the X display here; the run then fails at once instead of hanging.
+                failed = ex;
+                ready.Set();
+                return;
+            }
+
             ready.Set();
             Application.Run();
         }) { IsBackground = true };
         t.SetApartmentState(ApartmentState.STA);
         t.Start();
         ready.Wait();
-        return c!;
+        return failed is null ? c! : throw new InvalidOperationException("The test UI thread did not start.", failed);
     });
 
     /// <summary>A control on the UI thread, for WinFormsUiScheduler.</summary>
