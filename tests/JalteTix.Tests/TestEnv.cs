@@ -42,12 +42,11 @@ internal static class TestEnv
             {
                 // Mono now and then cannot open the X display here; the run then fails at once instead of hanging.
                 failed = ex;
-                ready.Set();
-                return;
             }
 
             ready.Set();
-            Application.Run();
+            if (failed is null)
+                Application.Run();
         }) { IsBackground = true };
         t.SetApartmentState(ApartmentState.STA);
         t.Start();
