@@ -494,14 +494,14 @@ public sealed class MainForm : Form
         _btnMachineListRefresh.Margin = new Padding(0, 0, 6, 3);
         _btnMachineListRefresh.Cursor = Cursors.Hand;
         ViewerTheme.StyleCompactSecondaryButton(_btnMachineListRefresh);
-        ViewerIcons.SetButtonMdi2(_btnMachineListRefresh, "E72C", false);
+        ViewerIcons.SetButtonMdl2(_btnMachineListRefresh, "E72C", false);
         _btnMachineListRefresh.Click += async (_, _) => await RefreshMachineDirectoryAsync();
         _btnMachineListCollapse.Text = "Daralt";
         _btnMachineListCollapse.AutoSize = true;
         _btnMachineListCollapse.Margin = new Padding(0, 0, 6, 3);
         _btnMachineListCollapse.Cursor = Cursors.Hand;
         ViewerTheme.StyleCompactSecondaryButton(_btnMachineListCollapse);
-        ViewerIcons.SetButtonMdi2(_btnMachineListCollapse, "E0E1", false);
+        ViewerIcons.SetButtonMdl2(_btnMachineListCollapse, "E0E1", false);
         _btnMachineListCollapse.Click += (_, _) =>
         {
             CollapseMachineListPanel();
@@ -520,7 +520,7 @@ public sealed class MainForm : Form
         _btnAddCustomer.Cursor = Cursors.Hand;
         _btnAddCustomer.Enabled = false;
         ViewerTheme.StyleCompactSecondaryButton(_btnAddCustomer);
-        ViewerIcons.SetButtonMdi2(_btnAddCustomer, "E109", false);
+        ViewerIcons.SetButtonMdl2(_btnAddCustomer, "E109", false);
         _btnAddCustomer.Click += async (_, _) => await ShowAddCustomerDialogAsync();
         _btnAssignMachine.Text = "Gruba ata";
         _btnAssignMachine.AutoSize = true;
@@ -528,7 +528,7 @@ public sealed class MainForm : Form
         _btnAssignMachine.Cursor = Cursors.Hand;
         _btnAssignMachine.Enabled = false;
         ViewerTheme.StyleCompactSecondaryButton(_btnAssignMachine);
-        ViewerIcons.SetButtonMdi2(_btnAssignMachine, "E7C1", false);
+        ViewerIcons.SetButtonMdl2(_btnAssignMachine, "E7C1", false);
         // The context node follows the selection, and a right-click selects its node too, so the
         // toolbar acts on the selected machine.
         _btnAssignMachine.Click += async (_, _) => await ShowAssignMachineDialogAsync(_treeContextMenuNode ?? _treeMachines.SelectedNode);

@@ -35,7 +35,7 @@ internal sealed class ViewerAddCustomerForm : Form
         ViewerTheme.StyleTextBox(_txtCode);
 
         var footer = ViewerDialogLayout.CreateFooter(this, "Ekle", out var btnOk);
-        ViewerIcons.SetButtonMdi2(btnOk, "E109", whiteOnBrand: true);
+        ViewerIcons.SetButtonMdl2(btnOk, "E109", whiteOnBrand: true);
 
         // Top-docked controls stack in reverse order of adding, so the last added sits on top;
         // the tab order still starts at the name.

@@ -31,7 +31,7 @@ internal sealed class ViewerAssignMachineForm : Form
             _list.Items.Add(c.ListLabel);
 
         var footer = ViewerDialogLayout.CreateFooter(this, "Ata", out var btnOk);
-        ViewerIcons.SetButtonMdi2(btnOk, "E73E", whiteOnBrand: true);
+        ViewerIcons.SetButtonMdl2(btnOk, "E73E", whiteOnBrand: true);
 
         var content = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0, 0, 0, 12) };
         content.Controls.Add(_list);

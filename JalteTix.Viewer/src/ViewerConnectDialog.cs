@@ -113,8 +113,8 @@ internal sealed class ViewerConnectDialog : Form
             ViewerTheme.StyleCompactFormFooterPrimary(ok);
             ViewerTheme.StyleCompactFormFooterSecondary(cancel);
             ViewerTheme.StyleCompactFormFooterSecondary(btnPermission);
-            ViewerIcons.SetButtonMdi2(ok, "E703", whiteOnBrand: true);
-            ViewerIcons.SetButtonMdi2(cancel, "E8BB", whiteOnBrand: false);
+            ViewerIcons.SetButtonMdl2(ok, "E703", whiteOnBrand: true);
+            ViewerIcons.SetButtonMdl2(cancel, "E8BB", whiteOnBrand: false);
             ok.Margin = new Padding(6, 0, 0, 0);
             btnPermission.Margin = new Padding(6, 0, 0, 0);
 

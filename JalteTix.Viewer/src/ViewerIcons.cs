@@ -120,7 +120,7 @@ internal static class ViewerIcons
         // Any GDI+ failure returns null, and callers then keep their current image.
         try
         {
-            return TryMdl2OnColor(mdl2Hex, fontSize > 0 ? fontSize : ScaleMdiFontForBox(HeaderBarIconBoxPx), Color.White, HeaderBarIconBoxPx);
+            return TryMdl2OnColor(mdl2Hex, fontSize > 0 ? fontSize : ScaleMdl2FontForBox(HeaderBarIconBoxPx), Color.White, HeaderBarIconBoxPx);
         }
         catch
         {
@@ -132,7 +132,7 @@ internal static class ViewerIcons
     {
         try
         {
-            return TryMdl2OnColor(mdl2Hex, fontSize > 0 ? fontSize : ScaleMdiFontForBox(ContentIconBoxPx), Color.FromArgb(50, 50, 50), ContentIconBoxPx);
+            return TryMdl2OnColor(mdl2Hex, fontSize > 0 ? fontSize : ScaleMdl2FontForBox(ContentIconBoxPx), Color.FromArgb(50, 50, 50), ContentIconBoxPx);
         }
         catch
         {
@@ -144,7 +144,7 @@ internal static class ViewerIcons
     /// Examples: a 20 px box gives 10.4 pt and an 18 px box gives 9.36 pt. Below about 16.3 px the
     /// 8.5 pt floor applies, so 12 px gives 8.5 pt, not 6.24.
     /// </summary>
-    private static float ScaleMdiFontForBox(int boxPx) => Math.Max(8.5f, boxPx * 0.52f);
+    private static float ScaleMdl2FontForBox(int boxPx) => Math.Max(8.5f, boxPx * 0.52f);
 
     private static Image? TryMdl2OnColor(string mdl2Hex, float fontSize, Color fg, int box)
     {
@@ -245,7 +245,7 @@ internal static class ViewerIcons
         return bmp;
     }
 
-    public static void SetButtonMdi2(Button b, string mdl2Hex, bool whiteOnBrand)
+    public static void SetButtonMdl2(Button b, string mdl2Hex, bool whiteOnBrand)
     {
         // whiteOnBrand picks a white glyph in a 20 px box; otherwise it is dark grey in an 18 px
         // box.

@@ -59,8 +59,8 @@ internal sealed class ViewerMachineFriendlyNameForm : Form
         var btnCancel = new Button { Text = "İptal", AutoSize = true, MinimumSize = new System.Drawing.Size(76, 32), DialogResult = DialogResult.Cancel };
         ViewerTheme.StyleCompactFormFooterPrimary(btnOk);
         ViewerTheme.StyleCompactFormFooterSecondary(btnCancel);
-        ViewerIcons.SetButtonMdi2(btnOk, "E73E", whiteOnBrand: true);
-        ViewerIcons.SetButtonMdi2(btnCancel, "E8BB", whiteOnBrand: false);
+        ViewerIcons.SetButtonMdl2(btnOk, "E73E", whiteOnBrand: true);
+        ViewerIcons.SetButtonMdl2(btnCancel, "E8BB", whiteOnBrand: false);
         btnOk.Margin = new Padding(6, 0, 0, 0);
 
         var footer = new Panel { Dock = DockStyle.Bottom, Height = 50, BackColor = ViewerTheme.FooterBar, Padding = new Padding(12, 8, 12, 8) };

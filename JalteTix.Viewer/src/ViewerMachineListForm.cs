@@ -72,7 +72,7 @@ internal sealed class ViewerMachineListForm : Form
             Cursor = Cursors.Hand
         };
         ViewerTheme.StyleCompactSecondaryButton(btnRefresh);
-        ViewerIcons.SetButtonMdi2(btnRefresh, "E72C", whiteOnBrand: false);
+        ViewerIcons.SetButtonMdl2(btnRefresh, "E72C", whiteOnBrand: false);
         btnRefresh.Click += async (_, _) => await _owner.RefreshMachineDirectoryFromListAsync().ConfigureAwait(true);
 
         var btnHide = new Button
@@ -83,7 +83,7 @@ internal sealed class ViewerMachineListForm : Form
             Cursor = Cursors.Hand
         };
         ViewerTheme.StyleCompactSecondaryButton(btnHide);
-        ViewerIcons.SetButtonMdi2(btnHide, "E72B", whiteOnBrand: false);
+        ViewerIcons.SetButtonMdl2(btnHide, "E72B", whiteOnBrand: false);
         btnHide.Click += (_, _) => HideAndNotifyOwner();
 
         var btnAddGroup = new Button
@@ -94,7 +94,7 @@ internal sealed class ViewerMachineListForm : Form
             Cursor = Cursors.Hand
         };
         ViewerTheme.StyleCompactSecondaryButton(btnAddGroup);
-        ViewerIcons.SetButtonMdi2(btnAddGroup, "E109", whiteOnBrand: false);
+        ViewerIcons.SetButtonMdl2(btnAddGroup, "E109", whiteOnBrand: false);
         btnAddGroup.Click += async (_, _) => await _owner.ShowAddCustomerDialogAndRefreshAsync().ConfigureAwait(true);
 
         var btnAssignGroup = new Button
@@ -105,7 +105,7 @@ internal sealed class ViewerMachineListForm : Form
             Cursor = Cursors.Hand
         };
         ViewerTheme.StyleCompactSecondaryButton(btnAssignGroup);
-        ViewerIcons.SetButtonMdi2(btnAssignGroup, "E7C1", whiteOnBrand: false);
+        ViewerIcons.SetButtonMdl2(btnAssignGroup, "E7C1", whiteOnBrand: false);
         btnAssignGroup.Click += async (_, _) =>
             await _owner.ShowAssignMachineDialogForTreeNodeAsync(_treeMachines.SelectedNode).ConfigureAwait(true);
 
