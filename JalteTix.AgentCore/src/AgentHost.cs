@@ -12,7 +12,6 @@ namespace JalteTix.AgentCore;
 public sealed class AgentHost
 {
     private const int DownloadChunkBytes = 256 * 1024;
-    private const int BufferBytes = 12 * 1024 * 1024;
 
     private readonly Action<string> _log;
     private readonly IAgentDesktopBackend _backend;
@@ -244,8 +243,8 @@ public sealed class AgentHost
             .WithUrl(hubUrl, o =>
             {
                 o.HttpMessageHandlerFactory = _ => new HttpClientHandler();
-                o.ApplicationMaxBufferSize = BufferBytes;
-                o.TransportMaxBufferSize = BufferBytes;
+                o.ApplicationMaxBufferSize = RemoteDesktopStreamDefaults.HubFrameBufferBytes;
+                o.TransportMaxBufferSize = RemoteDesktopStreamDefaults.HubFrameBufferBytes;
                 o.Transports = HttpTransportType.WebSockets | HttpTransportType.ServerSentEvents | HttpTransportType.LongPolling;
             })
             .WithAutomaticReconnect()

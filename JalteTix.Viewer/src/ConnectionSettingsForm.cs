@@ -309,7 +309,7 @@ internal sealed class ConnectionSettingsForm : Form
         _btnCancel.AutoSize = true;
         _btnCancel.MinimumSize = new Size(72, 32);
         ViewerTheme.StyleCompactFormFooterSecondary(_btnCancel);
-        ViewerIcons.SetButtonMdl2(_btnCancel, "E8BB", false);
+        ViewerIcons.SetButtonMdl2(_btnCancel, ViewerIcons.Mdl2ChromeClose, false);
         _btnCancel.Margin = new Padding(0, 0, 0, 0);
         _btnCancel.Click += (_, _) =>
         {

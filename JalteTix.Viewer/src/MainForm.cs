@@ -1199,7 +1199,7 @@ public sealed class MainForm : Form
 
         var urlRaw = (ViewerConnectionSettings.DefaultHubUrl ?? "").Trim();
         if (string.IsNullOrWhiteSpace(urlRaw))
-            urlRaw = "https://remote.example";
+            urlRaw = LeanDeploymentDefaults.DefaultServerBaseUrl;
         var hub = ViewerHubClient.NormalizeHubUrl(urlRaw);
         if (hub.Length == 0)
         {
@@ -1266,7 +1266,7 @@ public sealed class MainForm : Form
     {
         var urlRaw = (ViewerConnectionSettings.DefaultHubUrl ?? "").Trim();
         if (string.IsNullOrWhiteSpace(urlRaw))
-            urlRaw = "https://remote.example";
+            urlRaw = LeanDeploymentDefaults.DefaultServerBaseUrl;
         var hub = ViewerHubClient.NormalizeHubUrl(urlRaw);
         if (hub.Length == 0)
         {
@@ -1866,7 +1866,7 @@ public sealed class MainForm : Form
 
         var urlRaw = (ViewerConnectionSettings.DefaultHubUrl ?? "").Trim();
         if (string.IsNullOrWhiteSpace(urlRaw))
-            urlRaw = "https://remote.example";
+            urlRaw = LeanDeploymentDefaults.DefaultServerBaseUrl;
         var hub = ViewerHubClient.NormalizeHubUrl(urlRaw);
         if (hub.Length == 0)
         {
@@ -2401,7 +2401,7 @@ public sealed class MainForm : Form
         hub = "";
         var urlRaw = (ViewerConnectionSettings.DefaultHubUrl ?? "").Trim();
         if (string.IsNullOrWhiteSpace(urlRaw))
-            urlRaw = "https://remote.example";
+            urlRaw = LeanDeploymentDefaults.DefaultServerBaseUrl;
 
         // Silent mode keeps resolve errors out of the status bar. It is used for background starts
         // and presence.
@@ -2662,8 +2662,8 @@ public sealed class MainForm : Form
                     hub,
                     sessionDigits,
                     localPwd.Length == 0 ? null : localPwd,
-                    20,
-                    1600,
+                    RemoteDesktopStreamDefaults.EmbeddedShareDefaultFps,
+                    RemoteDesktopStreamDefaults.EmbeddedShareMaxStreamWidth,
                     region,
                     ct,
                     stable,

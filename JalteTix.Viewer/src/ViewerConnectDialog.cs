@@ -114,7 +114,7 @@ internal sealed class ViewerConnectDialog : Form
             ViewerTheme.StyleCompactFormFooterSecondary(cancel);
             ViewerTheme.StyleCompactFormFooterSecondary(btnPermission);
             ViewerIcons.SetButtonMdl2(ok, "E703", whiteOnBrand: true);
-            ViewerIcons.SetButtonMdl2(cancel, "E8BB", whiteOnBrand: false);
+            ViewerIcons.SetButtonMdl2(cancel, ViewerIcons.Mdl2ChromeClose, whiteOnBrand: false);
             ok.Margin = new Padding(6, 0, 0, 0);
             btnPermission.Margin = new Padding(6, 0, 0, 0);
 

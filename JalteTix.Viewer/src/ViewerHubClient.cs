@@ -124,8 +124,8 @@ public sealed class ViewerHubClient : IAsyncDisposable
                 if (token is { Length: > 0 })
                     o.AccessTokenProvider = () => Task.FromResult<string?>(token);
                 o.HttpMessageHandlerFactory = _ => handler;
-                o.ApplicationMaxBufferSize = 12 * 1024 * 1024;
-                o.TransportMaxBufferSize = 12 * 1024 * 1024;
+                o.ApplicationMaxBufferSize = RemoteDesktopStreamDefaults.HubFrameBufferBytes;
+                o.TransportMaxBufferSize = RemoteDesktopStreamDefaults.HubFrameBufferBytes;
                 o.Transports = HttpTransportType.WebSockets | HttpTransportType.ServerSentEvents | HttpTransportType.LongPolling;
             })
             .AddMessagePackProtocol()
@@ -179,8 +179,8 @@ public sealed class ViewerHubClient : IAsyncDisposable
                 if (token is { Length: > 0 })
                     o.AccessTokenProvider = () => Task.FromResult<string?>(token);
                 o.HttpMessageHandlerFactory = _ => handler;
-                o.ApplicationMaxBufferSize = 12 * 1024 * 1024;
-                o.TransportMaxBufferSize = 12 * 1024 * 1024;
+                o.ApplicationMaxBufferSize = RemoteDesktopStreamDefaults.HubFrameBufferBytes;
+                o.TransportMaxBufferSize = RemoteDesktopStreamDefaults.HubFrameBufferBytes;
                 o.Transports = HttpTransportType.WebSockets | HttpTransportType.ServerSentEvents | HttpTransportType.LongPolling;
             })
             .AddMessagePackProtocol()
@@ -265,8 +265,8 @@ public sealed class ViewerHubClient : IAsyncDisposable
                 // A fresh handler per connection: the connection disposes its handler when it
                 // stops, and a reconnect with a disposed one never gets through.
                 o.HttpMessageHandlerFactory = _ => new HttpClientHandler();
-                o.ApplicationMaxBufferSize = 12 * 1024 * 1024;
-                o.TransportMaxBufferSize = 12 * 1024 * 1024;
+                o.ApplicationMaxBufferSize = RemoteDesktopStreamDefaults.HubFrameBufferBytes;
+                o.TransportMaxBufferSize = RemoteDesktopStreamDefaults.HubFrameBufferBytes;
                 o.Transports = HttpTransportType.WebSockets | HttpTransportType.ServerSentEvents | HttpTransportType.LongPolling;
             })
             .WithAutomaticReconnect(new ViewerSignalRReconnectPolicy())

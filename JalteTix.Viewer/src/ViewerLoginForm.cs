@@ -67,7 +67,7 @@ internal sealed class ViewerLoginForm : Form
 
         _btnCancel = new Button { Text = "İptal", DialogResult = DialogResult.Cancel, Size = new System.Drawing.Size(120, 42), TabIndex = 2 };
         ViewerTheme.StyleSecondaryButton(_btnCancel);
-        ViewerIcons.SetButtonMdl2(_btnCancel, "E8BB", whiteOnBrand: false);
+        ViewerIcons.SetButtonMdl2(_btnCancel, ViewerIcons.Mdl2ChromeClose, whiteOnBrand: false);
         _btnCancel.Margin = new Padding(0, 0, 14, 0);
         _btnOk = new Button { Text = "Giriş yap", Size = new System.Drawing.Size(168, 42), TabIndex = 1 };
         ViewerTheme.StylePrimaryButton(_btnOk);

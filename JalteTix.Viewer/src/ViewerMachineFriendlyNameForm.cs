@@ -60,7 +60,7 @@ internal sealed class ViewerMachineFriendlyNameForm : Form
         ViewerTheme.StyleCompactFormFooterPrimary(btnOk);
         ViewerTheme.StyleCompactFormFooterSecondary(btnCancel);
         ViewerIcons.SetButtonMdl2(btnOk, "E73E", whiteOnBrand: true);
-        ViewerIcons.SetButtonMdl2(btnCancel, "E8BB", whiteOnBrand: false);
+        ViewerIcons.SetButtonMdl2(btnCancel, ViewerIcons.Mdl2ChromeClose, whiteOnBrand: false);
         btnOk.Margin = new Padding(6, 0, 0, 0);
 
         var footer = new Panel { Dock = DockStyle.Bottom, Height = 50, BackColor = ViewerTheme.FooterBar, Padding = new Padding(12, 8, 12, 8) };
