@@ -383,7 +383,7 @@ public sealed class MainForm : Form
         // is disposed.
         using (var cBmp = ViewerIcons.ForBluePrimaryButton(ViewerIcons.ToolbarConnect))
         {
-            _btnConnect.Image = (Image)new Bitmap(cBmp);
+            _btnConnect.Image = new Bitmap(cBmp);
         }
 
         _btnConnect.TextImageRelation = TextImageRelation.ImageBeforeText;
@@ -545,9 +545,9 @@ public sealed class MainForm : Form
         // 0 for online and 1 for offline; folders use the blank 2, since a node without an image
         // would show the tree's default, index 0.
         using (var onBmp = ViewerIcons.CreateMachineListStatusIcon(12, true))
-            machinesStatusImages.Images.Add((Image)new Bitmap(onBmp));
+            machinesStatusImages.Images.Add(new Bitmap(onBmp));
         using (var offBmp = ViewerIcons.CreateMachineListStatusIcon(12, false))
-            machinesStatusImages.Images.Add((Image)new Bitmap(offBmp));
+            machinesStatusImages.Images.Add(new Bitmap(offBmp));
         machinesStatusImages.Images.Add(new Bitmap(14, 14));
         _treeMachines.Dock = DockStyle.Fill;
         _treeMachines.BorderStyle = BorderStyle.FixedSingle;
@@ -1508,7 +1508,7 @@ public sealed class MainForm : Form
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "JalteTix",
             "viewer-session.log");
-        var owner = closeChildDialog ?? (IWin32Window)this;
+        var owner = closeChildDialog ?? this;
         if (MessageBox.Show(
                 owner,
                 "Oturumu sonlandırmak, sunucu tarafındaki hesabınızın bu uygulamadaki oturumunu siler. Grup / makine listesi ve buna bağlı yönetim ekranları kapanır; açık kalan uzak pencereler de kapanır. " +
@@ -1803,9 +1803,9 @@ public sealed class MainForm : Form
                 // not reported a session number.
                 item.Enabled = tag.NormalizedDigits.Length >= 6;
                 if (tag.NormalizedDigits.Length < 6)
-                    item.Text = (item.Tag as string) == "connect_secure" ? "Şifreli bağlan (oturum no yok)" : "İstek gönder (oturum no yok)";
+                    item.Text = item.Tag is "connect_secure" ? "Şifreli bağlan (oturum no yok)" : "İstek gönder (oturum no yok)";
                 else
-                    item.Text = (item.Tag as string) == "connect_secure" ? "Şifreli bağlan" : "İstek gönder";
+                    item.Text = item.Tag is "connect_secure" ? "Şifreli bağlan" : "İstek gönder";
             }
             else if (item.Tag is "assign")
                 item.Enabled = tag.MachineId > 0;

@@ -1035,7 +1035,7 @@ namespace JalteTix.Viewer
             finally
             {
                 if (InvokeRequired)
-                    BeginInvoke((Action)(() => FinishCloseFormAfterRemoteDrop()));
+                    BeginInvoke(() => FinishCloseFormAfterRemoteDrop());
                 else
                     FinishCloseFormAfterRemoteDrop();
             }

@@ -114,8 +114,6 @@ public sealed class ViewerHubClient : IAsyncDisposable
         if (norm.Length < 6)
             return new RemoteSessionPreviewResult { Online = false, AllowAccessPasswordPrompt = false, Message = "Geçerli bir oturum ID girin." };
 
-        var handler = new HttpClientHandler();
-
         var token = string.IsNullOrWhiteSpace(accessToken) ? null : accessToken.Trim();
         var connUrl = AppendStableQueryToHubUrl(hubUrl.Trim(), "vsk", viewerStableMachineKey);
         await using var conn = new HubConnectionBuilder()
@@ -123,7 +121,7 @@ public sealed class ViewerHubClient : IAsyncDisposable
             {
                 if (token is { Length: > 0 })
                     o.AccessTokenProvider = () => Task.FromResult<string?>(token);
-                o.HttpMessageHandlerFactory = _ => handler;
+                o.HttpMessageHandlerFactory = _ => new HttpClientHandler();
                 o.ApplicationMaxBufferSize = RemoteDesktopStreamDefaults.HubFrameBufferBytes;
                 o.TransportMaxBufferSize = RemoteDesktopStreamDefaults.HubFrameBufferBytes;
                 o.Transports = HttpTransportType.WebSockets | HttpTransportType.ServerSentEvents | HttpTransportType.LongPolling;
@@ -137,12 +135,11 @@ public sealed class ViewerHubClient : IAsyncDisposable
             op.CancelAfter(TimeSpan.FromSeconds(22));
 
             await conn.StartAsync(op.Token).ConfigureAwait(false);
-            var o = await conn.InvokeAsync<RemoteSessionPreviewResult>(
+            return await conn.InvokeAsync<RemoteSessionPreviewResult>(
                     "PreviewRemoteSessionConnect",
                     norm,
                     op.Token)
                 .ConfigureAwait(false);
-            return o;
         }
         catch
         {
@@ -169,8 +166,6 @@ public sealed class ViewerHubClient : IAsyncDisposable
         if (norm.Length < 6)
             return new RemoteAccessVerifyResult { Ok = false, Message = "Geçerli bir oturum ID girin." };
 
-        var handler = new HttpClientHandler();
-
         var token = string.IsNullOrWhiteSpace(accessToken) ? null : accessToken.Trim();
         var connUrl = AppendStableQueryToHubUrl(hubUrl.Trim(), "vsk", viewerStableMachineKey);
         await using var conn = new HubConnectionBuilder()
@@ -178,7 +173,7 @@ public sealed class ViewerHubClient : IAsyncDisposable
             {
                 if (token is { Length: > 0 })
                     o.AccessTokenProvider = () => Task.FromResult<string?>(token);
-                o.HttpMessageHandlerFactory = _ => handler;
+                o.HttpMessageHandlerFactory = _ => new HttpClientHandler();
                 o.ApplicationMaxBufferSize = RemoteDesktopStreamDefaults.HubFrameBufferBytes;
                 o.TransportMaxBufferSize = RemoteDesktopStreamDefaults.HubFrameBufferBytes;
                 o.Transports = HttpTransportType.WebSockets | HttpTransportType.ServerSentEvents | HttpTransportType.LongPolling;

@@ -380,15 +380,15 @@ internal sealed class ViewerMachineListForm : Form
             {
                 mi.Enabled = tag.NormalizedDigits.Length >= 6;
                 if (tag.NormalizedDigits.Length < 6)
-                    mi.Text = (mi.Tag as string) == "connect_secure"
+                    mi.Text = key == "connect_secure"
                         ? "Şifreli bağlan (oturum no yok)"
                         : "İstek gönder (oturum no yok)";
                 else
-                    mi.Text = (mi.Tag as string) == "connect_secure" ? "Şifreli bağlan" : "İstek gönder";
+                    mi.Text = key == "connect_secure" ? "Şifreli bağlan" : "İstek gönder";
             }
-            else if (mi.Tag as string == "assign")
+            else if (key == "assign")
                 mi.Enabled = tag.MachineId > 0;
-            else if (mi.Tag as string == "friendlyName")
+            else if (key == "friendlyName")
                 mi.Enabled = tag.MachineId > 0;
         }
     }
