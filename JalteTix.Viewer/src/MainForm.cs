@@ -30,7 +30,7 @@ public sealed class MainForm : Form
 
     private readonly List<RemoteDesktopForm> _openRemoteForms = new();
     private RemoteApiClient? _apiClient;
-    private System.Windows.Forms.Timer? _apiHeartbeatTimer;
+    private System.Windows.Forms.Timer? _machineDirectoryRefreshTimer;
     private System.Windows.Forms.Timer? _sessionValidTimer;
     /// <summary>JWT geçerlilik denetimi: sunucudan maks. 1 yanıt beklenir; aksi halde periyodik tetik tekrarlanmaz.</summary>
     private int _authSessionCheckGate;
@@ -818,13 +818,13 @@ public sealed class MainForm : Form
         else
             ApplyLeanCatalogButtonsState();
 
-        _apiHeartbeatTimer?.Stop();
-        _apiHeartbeatTimer?.Dispose();
+        _machineDirectoryRefreshTimer?.Stop();
+        _machineDirectoryRefreshTimer?.Dispose();
         // The directory is re-read every 90 s. This is the fallback when the hub connection below
         // fails or misses a change.
-        _apiHeartbeatTimer = new System.Windows.Forms.Timer { Interval = 90_000 };
-        _apiHeartbeatTimer.Tick += (_, _) => _ = RefreshMachineDirectoryAsync().ConfigureAwait(false);
-        _apiHeartbeatTimer.Start();
+        _machineDirectoryRefreshTimer = new System.Windows.Forms.Timer { Interval = 90_000 };
+        _machineDirectoryRefreshTimer.Tick += (_, _) => _ = RefreshMachineDirectoryAsync().ConfigureAwait(false);
+        _machineDirectoryRefreshTimer.Start();
         // The hub is started before the first refresh, so a change pushed during that refresh
         // still triggers another one.
         await StartMachineDirectoryHubAsync(apiBaseUrl.TrimEnd('/'), jwtToken).ConfigureAwait(false);
@@ -1560,9 +1560,9 @@ public sealed class MainForm : Form
         _sessionValidTimer?.Stop();
         _sessionValidTimer?.Dispose();
         _sessionValidTimer = null;
-        _apiHeartbeatTimer?.Stop();
-        _apiHeartbeatTimer?.Dispose();
-        _apiHeartbeatTimer = null;
+        _machineDirectoryRefreshTimer?.Stop();
+        _machineDirectoryRefreshTimer?.Dispose();
+        _machineDirectoryRefreshTimer = null;
         // The hub is stopped synchronously here, so a late MachineDirectoryChanged cannot refresh
         // with a null client.
         StopMachineDirectoryHubAsync().ConfigureAwait(false).GetAwaiter().GetResult();
@@ -1738,9 +1738,9 @@ public sealed class MainForm : Form
                 var leaf = tn.Nodes.Add(m.DisplayLabel);
                 // Index 0 is the online icon and 1 the offline icon, matching the order of the
                 // ImageList.
-                var off = m.Online ? 0 : 1;
-                leaf.ImageIndex = off;
-                leaf.SelectedImageIndex = off;
+                var imageIndex = m.Online ? 0 : 1;
+                leaf.ImageIndex = imageIndex;
+                leaf.SelectedImageIndex = imageIndex;
                 leaf.Tag = new MachineTreeNodeTag(m.Id, m.NormalizedDigits, m.DisplayLabel, m.FriendlyName);
             }
 
@@ -2093,10 +2093,10 @@ public sealed class MainForm : Form
             return;
         }
 
-        var (_, customers, tocErr) = await _apiClient.TryGetCatalogAsync().ConfigureAwait(true);
-        if (tocErr is not null)
+        var (_, customers, catalogErr) = await _apiClient.TryGetCatalogAsync().ConfigureAwait(true);
+        if (catalogErr is not null)
         {
-            MessageBox.Show(this, tocErr, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(this, catalogErr, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 
@@ -2733,8 +2733,8 @@ public sealed class MainForm : Form
         DisposeEmbeddedLocalShareHostSync();
         _sessionValidTimer?.Stop();
         _sessionValidTimer?.Dispose();
-        _apiHeartbeatTimer?.Stop();
-        _apiHeartbeatTimer?.Dispose();
+        _machineDirectoryRefreshTimer?.Stop();
+        _machineDirectoryRefreshTimer?.Dispose();
         StopMachineDirectoryHubAsync().ConfigureAwait(false).GetAwaiter().GetResult();
         _apiClient?.Dispose();
         CloseAllRemoteSessions();

@@ -40,7 +40,7 @@ internal sealed class ViewerLoginForm : Form
         header.Paint += OnHeaderPaint;
         
         var lblTitle = new Label { Text = "Sunucu hesabı", ForeColor = Color.White, Font = new System.Drawing.Font(ViewerTheme.UiFontFamily, 16F, FontStyle.Bold), AutoSize = true, BackColor = Color.Transparent, Location = new Point(24, 20) };
-        var lblSub2 = new Label
+        var lblSubtitle = new Label
         {
             Text = "E-posta ile giriş — uzak masaüstü (ID) için gerekli değildir.",
             ForeColor = Color.FromArgb(255, 220, 200),
@@ -51,7 +51,7 @@ internal sealed class ViewerLoginForm : Form
             MaximumSize = new Size(450, 0),
         };
         header.Controls.Add(lblTitle);
-        header.Controls.Add(lblSub2);
+        header.Controls.Add(lblSubtitle);
 
         var footBar = new Panel
         {

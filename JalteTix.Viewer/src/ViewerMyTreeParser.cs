@@ -30,9 +30,9 @@ namespace JalteTix.Viewer
 
             // Recent connections are read first, but their folder's final place is set by the
             // pinning step below, not by this order.
-            if (root.TryGetProperty("myRecentConnections", out var recentElFirst) && recentElFirst.ValueKind == JsonValueKind.Array)
+            if (root.TryGetProperty("myRecentConnections", out var recent) && recent.ValueKind == JsonValueKind.Array)
             {
-                AddRecentConnectionFolders(folders, recentElFirst);
+                AddRecentConnectionFolders(folders, recent);
             }
 
             if (root.TryGetProperty("groups", out var groups) && groups.ValueKind == JsonValueKind.Array)
@@ -61,9 +61,9 @@ namespace JalteTix.Viewer
                 }
             }
 
-            if (root.TryGetProperty("ungroupedCustomers", out var cust2) && cust2.ValueKind == JsonValueKind.Array)
+            if (root.TryGetProperty("ungroupedCustomers", out var ungrouped) && ungrouped.ValueKind == JsonValueKind.Array)
             {
-                foreach (var c in cust2.EnumerateArray())
+                foreach (var c in ungrouped.EnumerateArray())
                 {
                     var cname = ReadString(c, "name");
                     var machines = ReadMachines(c);
@@ -274,24 +274,24 @@ namespace JalteTix.Viewer
         {
             // Without a human name, any normalized digits form the label. With a human name and
             // six or more digits it is "digits-name", e.g. "123456-Kasa".
-            var d6 = ViewerHubClient.NormalizeSessionId(digitsRaw);
+            var digits = ViewerHubClient.NormalizeSessionId(digitsRaw);
             if (!HasHumanListName(disp, friendly, stableKey, id))
             {
-                if (d6.Length >= 6)
+                if (digits.Length >= 6)
                 {
-                    return d6;
+                    return digits;
                 }
 
-                if (!string.IsNullOrWhiteSpace(d6))
+                if (!string.IsNullOrWhiteSpace(digits))
                 {
-                    return d6;
+                    return digits;
                 }
 
                 return PickMachineListName(disp, friendly, stableKey, id);
             }
 
             var name = PickMachineListName(disp, friendly, stableKey, id);
-            if (d6.Length >= 6)
+            if (digits.Length >= 6)
             {
                 // A name that is just the stable key is replaced by "Makine #id" after the digits.
                 if (stableKey.Length > 0 && string.Equals(name, stableKey, StringComparison.OrdinalIgnoreCase))
@@ -299,7 +299,7 @@ namespace JalteTix.Viewer
                     name = $"Makine #{id}";
                 }
 
-                return d6 + "-" + name;
+                return digits + "-" + name;
             }
 
             // With fewer than six digits the trimmed display name wins over the picked name.
